@@ -53,6 +53,15 @@ public class KongConnectLauncherTests
         Assert.True(File.Exists(Path.Combine(SingleRelease(dataHome), "KongConnect.ps1")));
     }
 
+    [Fact]
+    public void StartRunsTheReleaseScriptThroughPowerShell()
+    {
+        string dataHome = NewFolder();
+        string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs");
+        string output = Launch(dataHome, stubs, "");
+        Assert.Contains("Kong Connect v0.12.3 started in " + SingleRelease(dataHome), output);
+    }
+
     [Theory]
     [InlineData(Release + "KongConnect.ps1", "Other/Kong.psm1")]
     [InlineData(Release + "KongConnect.ps1", Release)]
